@@ -1,0 +1,31 @@
+using System.Windows;
+
+namespace ValveTesterApp
+{
+    /// <summary>
+    /// ErrorWindow.xaml 的交互逻辑
+    /// </summary>
+    public partial class ErrorWindow : Window
+    {
+        /// <summary>
+        /// Read once by the binding when DataContext is set, so it must be assigned in the
+        /// initializer before the window shows.
+        /// </summary>
+        public string Message { get; set; }
+
+        private ErrorWindow()
+        {
+            InitializeComponent();
+            DataContext = this;
+        }
+
+        /// <summary>
+        /// Blocks until the dialog closes; the private constructor makes this the only way in.
+        /// </summary>
+        public static void Show(Window owner, string message)
+        {
+            var win = new ErrorWindow() { Owner = owner, Message = message };
+            win.ShowDialog();
+        }
+    }
+}
