@@ -1,4 +1,4 @@
-using PrileVel.Store;
+using static PrileVel.Store;
 using System.ComponentModel;
 
 

@@ -1,5 +1,5 @@
 using PrileVel.Devices;
-using PrileVel.Store;
+using static PrileVel.Store;
 using System;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;

@@ -333,7 +333,8 @@ namespace PrileVel.Devices {
 			Gap = 0,
 			Type = 1,
 			LR = 2,
-			PWM = 3
+			PWM = 3,
+			Train = 4
 		};
 		/// <summary>
 		/// Read-only status; the mode is requested through RequiredOperatingMode instead.
