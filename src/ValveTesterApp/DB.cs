@@ -2,7 +2,7 @@ using System;
 using System.Globalization;
 using System.Collections.Generic;
 using System.IO;
-using PrileVel.Devices.ValveTester;
+using static PrileVel.Devices.ValveTester;
 
 namespace ValveTesterApp
 {
@@ -149,24 +149,24 @@ return null;
 public static Dictionary <InjectorTypeEnum, String> InjectorTypeText { get; } = new Dictionary<InjectorTypeEnum, String>  
 {
 {InjectorTypeEnum.Custom         , "Custom"       },
-{InjectorTypeEnum.E799XXX        , "799XXX"       },
-{InjectorTypeEnum.E755XXX        , "755XXX"       },
-{InjectorTypeEnum.E720XXX        , "720XXX"       },
-{InjectorTypeEnum.E701XXX        , "701XXX"       },
-{InjectorTypeEnum.Cri1           , "CRI1"         },
-{InjectorTypeEnum.Cri2_18        , "CRI2-18"      },
-{InjectorTypeEnum.Cri2_20        , "CRI2-20"      },
-{InjectorTypeEnum.Cri2_2         , "CRI 2.2"      },
-{InjectorTypeEnum.Cri1_14        , "CRI1-14"      },
-{InjectorTypeEnum.DensoPiezo3    , "DENSO 3"      },
-{InjectorTypeEnum.DensoPiezo0_5  , "DENSO 0,5"    },
-{InjectorTypeEnum.Delphi120288scv, "120288scv"    },
-{InjectorTypeEnum.Delphi120288ncv, "120288ncv"    },
+{InjectorTypeEnum._799XXX        , "799XXX"       },
+{InjectorTypeEnum._755XXX        , "755XXX"       },
+{InjectorTypeEnum._720XXX        , "720XXX"       },
+{InjectorTypeEnum._701XXX        , "701XXX"       },
+{InjectorTypeEnum.CRI1           , "CRI1"         },
+{InjectorTypeEnum.CRI2_18        , "CRI2-18"      },
+{InjectorTypeEnum.CRI2_20        , "CRI2-20"      },
+{InjectorTypeEnum.CRI_2_2        , "CRI 2.2"      },
+{InjectorTypeEnum.CRI1_14        , "CRI1-14"      },
+{InjectorTypeEnum.DENSO_3        , "DENSO 3"      },
+{InjectorTypeEnum.DENSO_0_5      , "DENSO 0,5"    },
+{InjectorTypeEnum._120288scv     , "120288scv"    },
+{InjectorTypeEnum._120288ncv     , "120288ncv"    },
 {InjectorTypeEnum.DelphiSmart    , "Delphi Smart" },
-{InjectorTypeEnum.DelphiE1       , "Delphi E1"    },
-{InjectorTypeEnum.DelphiE3       , "Delphi E3"    },
-{InjectorTypeEnum.DelphiCr       , "Delphi CR"    },
-{InjectorTypeEnum.CumminsXpi     , "Cummins XPI"  },
+{InjectorTypeEnum.Delphi_E1      , "Delphi E1"    },
+{InjectorTypeEnum.Delphi_E3      , "Delphi E3"    },
+{InjectorTypeEnum.Delphi_CR      , "Delphi CR"    },
+{InjectorTypeEnum.Cummins_XPI    , "Cummins XPI"  },
 };
 
 }

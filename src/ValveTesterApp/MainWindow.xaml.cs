@@ -1,4 +1,4 @@
-using DB;
+using static ValveTesterApp.DB;
 using PrileVel;
 using PrileVel.Connection;
 using PrileVel.Devices;
