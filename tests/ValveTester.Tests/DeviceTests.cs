@@ -13,7 +13,7 @@ namespace ValveTester.Tests
 	{
 		public static readonly StandIn.Injector Injector = new StandIn.Injector
 		{
-			L = 0.000215f, R = 0.52f, OnCurrent = 1.2f, OffCurrent = 0.8f, Gap = 0.000041f,
+			L = 0.000215f, R = 0.52f, OnCurrent = 1.2f, OffCurrent = 0.8f, Gap = 41.5f,
 			IonCurrents = new[] { 0.4f, 0.8f, 1.2f, 1.6f }, IonAmps = new ushort[] { 10, 20, 30, 40 },
 			IoffCurrents = new[] { 1.5f, 1.1f, 0.8f, 0.3f }, IoffAmps = new ushort[] { 40, 30, 20, 10 },
 		};
