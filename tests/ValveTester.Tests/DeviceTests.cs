@@ -134,6 +134,7 @@ namespace ValveTester.Tests
 			Assert.Equal(Injector.OnCurrent / 4, device.GeneratorPWMCurrent);
 			device.Start = false;
 			Assert.True(await device.StartRegister.Acknowledge());
+			await device.TxQueueEmpty();
 			Assert.False(device.Start);
 			await device.Dispose();
 		}
