@@ -54,8 +54,10 @@ namespace ValveTesterStandIn
 		private readonly Injector Measured;
 		private readonly Protocol.Encoder Encoder = new ProtocolCRC().GetEncoder();
 		private readonly BlockingCollection<byte[]> ToDevice = new BlockingCollection<byte[]>();
-		private readonly BlockingCollection<byte[]> FromDevice = new BlockingCollection<byte[]>();
-		private Task<byte[]> PendingReceive;
+		private readonly ConcurrentQueue<byte[]> FromDevice = new ConcurrentQueue<byte[]>();
+		private readonly SemaphoreSlim FromDeviceCount = new SemaphoreSlim(0);
+		// A wait that a cancel left pending; the next receive takes its frame.
+		private Task PendingReceive;
 
 		/// <summary>
 		/// A tester with the id string given (such as "ValveTester_v2_15\0"), holding every
@@ -88,10 +90,10 @@ namespace ValveTesterStandIn
 		public override async Task<byte[]> ReceiveAsync(CancellationToken cancel)
 		{
 			if (PendingReceive == null)
-				PendingReceive = Task.Run(() => FromDevice.Take());
+				PendingReceive = FromDeviceCount.WaitAsync();
 			await Transfer(PendingReceive, cancel);
-			byte[] bytes = PendingReceive.Result;
 			PendingReceive = null;
+			FromDevice.TryDequeue(out byte[] bytes);
 			return bytes;
 		}
 
@@ -109,7 +111,8 @@ namespace ValveTesterStandIn
 
 		private void Send(params byte[] body)
 		{
-			FromDevice.Add(Encoder.Encode(body).Bytes());
+			FromDevice.Enqueue(Encoder.Encode(body).Bytes());
+			FromDeviceCount.Release();
 		}
 
 		private void Answer(byte[] body)

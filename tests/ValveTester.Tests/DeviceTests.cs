@@ -41,6 +41,21 @@ namespace ValveTester.Tests
 			await Assert.ThrowsAsync<InvalidOperationException>(() => link.SendAsync(new byte[] { 0 }, CancellationToken.None));
 		}
 
+		/// <summary>
+		/// As the searches do it: a plain device opened on the link, then taken over by a tester
+		/// on the same link.
+		/// </summary>
+		[Fact]
+		public async Task InheritTakesOverAnOpenedDevice()
+		{
+			GenericDevice found = GenericDevice.Open(new PrileVel.Connection.ProtocolCRC(), new StandIn("ValveTester_v3_2\0", Injector));
+			Tester device = await Tester.Inherit(found);
+			Assert.Equal(3.002m, device.Version);
+			device.SerialNumberRegister.QueryValue();
+			Assert.True(await device.SerialNumberRegister.NextValue());
+			await device.Dispose();
+		}
+
 		[Fact]
 		public async Task RegisterSetIsAcknowledgedAndReadsBack()
 		{

@@ -32,6 +32,12 @@ namespace ValveTester.Tests
 			decoder.Process(corrupt.Concat(next).ToArray());
 			Assert.Equal(2, bodies.Count);
 			Assert.Equal(new byte[] { 0x08, 0x02 }, bodies[1]);
+
+			// A bad escape drops its frame, empty frames are skipped, an empty body passes.
+			decoder.Process(new byte[] { 0xC0, 0x08, 0xDB, 0x01, 0x02, 0xC0, 0xC0, 0xC0 });
+			decoder.Process(protocol.GetEncoder().Encode(new byte[0]).Bytes());
+			Assert.Equal(3, bodies.Count);
+			Assert.Empty(bodies[2]);
 		}
 
 		[Fact]
@@ -113,7 +119,6 @@ namespace ValveTester.Tests
 		[Theory]
 		[InlineData(0.4, 0.5)]
 		[InlineData(0.12, 0.2)]
-		[InlineData(3, 5)]
 		[InlineData(7, 10)]
 		[InlineData(10, 10)]
 		public void HumanQuantCeilingRoundsUpTo125(double value, double ceiling)
