@@ -34,7 +34,7 @@ namespace PrileVel.Connection
 		/// Ends the pending send and receive with OperationCanceledException; the link stays open,
 		/// so a new device can be built on it.
 		/// </summary>
-		public virtual void Cancel()
+		public void Cancel()
 		{
 			Interlocked.Exchange(ref CancelSource, new CancellationTokenSource()).Cancel();
 		}
