@@ -56,8 +56,6 @@ namespace ValveTesterStandIn
 		private readonly BlockingCollection<byte[]> ToDevice = new BlockingCollection<byte[]>();
 		private readonly ConcurrentQueue<byte[]> FromDevice = new ConcurrentQueue<byte[]>();
 		private readonly SemaphoreSlim FromDeviceCount = new SemaphoreSlim(0);
-		// A wait that a cancel left pending; the next receive takes its frame.
-		private Task PendingReceive;
 
 		/// <summary>
 		/// A tester with the id string given (such as "ValveTester_v2_15\0"), holding every
@@ -89,10 +87,7 @@ namespace ValveTesterStandIn
 
 		public override async Task<byte[]> ReceiveAsync(CancellationToken cancel)
 		{
-			if (PendingReceive == null)
-				PendingReceive = FromDeviceCount.WaitAsync();
-			await Transfer(PendingReceive, cancel);
-			PendingReceive = null;
+			await Receive(() => FromDeviceCount.WaitAsync(Timeout.Infinite), cancel);
 			FromDevice.TryDequeue(out byte[] bytes);
 			return bytes;
 		}

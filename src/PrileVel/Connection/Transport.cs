@@ -41,7 +41,7 @@ namespace PrileVel.Connection
 
 		/// <summary>
 		/// Waits for a transfer that its stream may not end on a token. The token or Cancel ends
-		/// the wait; the transfer itself goes on, and the caller keeps it for its next call, so no
+		/// the wait; the transfer itself goes on, and Receive keeps it for its next call, so no
 		/// byte is lost.
 		/// </summary>
 		protected async Task Transfer(Task transfer, CancellationToken cancel)
@@ -54,6 +54,21 @@ namespace PrileVel.Connection
 					throw new OperationCanceledException();
 			}
 			await transfer;
+		}
+
+		// A receive that a cancel left pending; the next call takes its bytes.
+		private Task PendingReceive;
+
+		/// <summary>
+		/// Starts a receive, unless one that a cancel left pending is still running, and waits for
+		/// it as Transfer does.
+		/// </summary>
+		protected async Task<T> Receive<T>(Func<Task<T>> start, CancellationToken cancel)
+		{
+			var receive = (Task<T>)(PendingReceive ?? (PendingReceive = start()));
+			await Transfer(receive, cancel);
+			PendingReceive = null;
+			return receive.Result;
 		}
 
 		/// <summary>

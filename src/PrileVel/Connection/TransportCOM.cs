@@ -21,8 +21,6 @@ namespace PrileVel.Connection
 
 		private readonly SerialPort Port;
 		private readonly byte[] ReadBuffer = new byte[4096];
-		// A read that a cancel left pending; the next receive takes its bytes.
-		private Task<int> PendingRead;
 
 		public TransportCOM(string port, OptionsStruct options)
 		{
@@ -55,11 +53,7 @@ namespace PrileVel.Connection
 
 		public override async Task<byte[]> ReceiveAsync(CancellationToken cancel)
 		{
-			if (PendingRead == null)
-				PendingRead = Port.BaseStream.ReadAsync(ReadBuffer, 0, ReadBuffer.Length);
-			await Transfer(PendingRead, cancel);
-			int count = PendingRead.Result;
-			PendingRead = null;
+			int count = await Receive(() => Port.BaseStream.ReadAsync(ReadBuffer, 0, ReadBuffer.Length), cancel);
 			if (count == 0)
 				throw new Exception("Serial port closed");
 			byte[] bytes = new byte[count];

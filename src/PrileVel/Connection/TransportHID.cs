@@ -18,8 +18,6 @@ namespace PrileVel.Connection
 		private readonly HidDevice Device;
 		private readonly HidStream Stream;
 		private readonly byte[] InputReport;
-		// A read that a cancel left pending; the next receive takes its report.
-		private Task<int> PendingRead;
 
 		public TransportHID(string path)
 		{
@@ -71,10 +69,7 @@ namespace PrileVel.Connection
 		{
 			while (true)
 			{
-				if (PendingRead == null)
-					PendingRead = Stream.ReadAsync(InputReport, 0, InputReport.Length);
-				await Transfer(PendingRead, cancel);
-				PendingRead = null;
+				await Receive(() => Stream.ReadAsync(InputReport, 0, InputReport.Length), cancel);
 				if (InputReport[1] > 0)
 					return InputReport.Skip(2).Take(InputReport[1]).ToArray();
 			}
