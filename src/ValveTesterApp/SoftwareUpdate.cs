@@ -63,7 +63,7 @@ namespace ValveTesterApp
                 Options.LastCheck = DateTime.Now;
                 if (Version.Parse(text.Trim()) > Assembly.GetExecutingAssembly().GetName().Version)
                 {
-                    if (YesNoWindow.Show(owner, Lang.Words["NewVersion"]) == true)
+                    if (YesNoWindow.Show(owner, String.Format(Lang.Words["NewVersion"], text.Trim())) == true)
                     {
                         string setup = Path.Combine(Path.GetTempPath(), "ValveTesterSetup.exe");
                         if (WaiterWindow.Show(owner, Lang.Words["Downloading"], async () => File.WriteAllBytes(setup, await Http.GetByteArrayAsync(Server + "ValveTesterSetup.exe"))) != true)
@@ -94,7 +94,7 @@ namespace ValveTesterApp
             {
                 string text = await Http.GetStringAsync(Server + "ValveTester.firmware");
                 if (decimal.Parse(text.Trim(), CultureInfo.InvariantCulture) > device.Version)
-                    owner.Dispatcher.Invoke(() => InfoWindow.Show(owner, Lang.Words["NewFirmwareVersion"]));
+                    owner.Dispatcher.Invoke(() => InfoWindow.Show(owner, String.Format(Lang.Words["NewFirmwareVersion"], text.Trim())));
             }
             catch
             {
