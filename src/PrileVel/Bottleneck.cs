@@ -61,6 +61,9 @@ namespace PrileVel
                     // TickCount wrap every 49.7 days.
                     if ((UInt32)(now - Last) >= Interval)
                     {
+                        // Last moves under the lock, so a second caller at the same moment waits
+                        // instead of running too.
+                        Last = now;
                         action = job;
                     }
                     else
@@ -68,7 +71,7 @@ namespace PrileVel
                         Job = job;
                         // Waits out the remainder, e.g. Last 1000, Interval 200, now 1150 gives 50
                         // ms.
-                        Next.Interval = (Last + Interval) - now;
+                        Next.Interval = Interval - (UInt32)(now - Last);
                         Next.Start();
                     }
                 }
@@ -78,7 +81,6 @@ namespace PrileVel
             // work.
             if (action != null)
             {
-                Last = now;
                 action();
             }
         }

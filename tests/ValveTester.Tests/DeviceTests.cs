@@ -154,6 +154,24 @@ namespace ValveTester.Tests
 			await device.Dispose();
 		}
 
+		/// <summary>
+		/// As the registers window polls: a register on autoquery follows the tester with no
+		/// query of its own.
+		/// </summary>
+		[Fact]
+		public async Task AutoqueryFollowsTheTester()
+		{
+			Tester device = await Connect();
+			var measured = new TaskCompletionSource<bool>();
+			device.L_Register.Change += () => { if (device.L == Injector.L) measured.TrySetResult(true); };
+			device.Autoquery(device.L_Register, 250);
+			device.InjectorType = Tester.InjectorTypeEnum.CRI2_18;
+			device.RequiredOperatingMode = Tester.OperationModeEnum.LR;
+			device.Start = true;
+			Assert.Same(measured.Task, await Task.WhenAny(measured.Task, Task.Delay(10000)));
+			await device.Dispose();
+		}
+
 		[Fact]
 		public async Task TrainModeIsAccepted()
 		{

@@ -224,6 +224,11 @@ namespace PrileVel.Devices
 				UserData = userdata,
 				WaitForAcknowledge = acknowledge
 			});
+			// The transmitter may have seen the queue empty before the Add and set the event after
+			// the Reset; under its lock, a packet still queued resets the event again.
+			lock (TransmitterQueueEmpty)
+				if (TransmitterQueue.Count != 0)
+					TransmitterQueueEmpty.Reset();
 		}
 
 		public bool ConnectionOk
@@ -289,8 +294,9 @@ namespace PrileVel.Devices
 					// The empty event is set only after the last queued packet has been
 					// acknowledged, not just dequeued, so TxQueueEmpty waits for the device to
 					// answer.
-					if (TransmitterQueue.Count == 0)
-						TransmitterQueueEmpty.Set();
+					lock (TransmitterQueueEmpty)
+						if (TransmitterQueue.Count == 0)
+							TransmitterQueueEmpty.Set();
 				}
 			}
 			catch (TaskCanceledException)
@@ -391,7 +397,13 @@ namespace PrileVel.Devices
 		/// </summary>
 		private static void AutoqueryCallback(object state)
 		{
-			foreach (IUserRegister register in ((GenericDevice)state).AutoqueryList.Keys)
+			GenericDevice device = (GenericDevice)state;
+			IUserRegister[] registers;
+			// Callers add and cancel from other threads, so the keys are copied under the lock
+			// and the queries are queued outside it.
+			lock (device.AutoqueryList)
+				registers = device.AutoqueryList.Keys.ToArray();
+			foreach (IUserRegister register in registers)
 				if (register.IsSupported)
 					register.QueryValue();
 		}
@@ -403,8 +415,11 @@ namespace PrileVel.Devices
 		public void Autoquery(IUserRegister register, int period)
 		{
 			int c;
-			AutoqueryList.TryGetValue(register, out c);
-			AutoqueryList[register] = c + 1;
+			lock (AutoqueryList)
+			{
+				AutoqueryList.TryGetValue(register, out c);
+				AutoqueryList[register] = c + 1;
+			}
 		}
 
 		/// <summary>
@@ -414,11 +429,14 @@ namespace PrileVel.Devices
 		public void CancelAutoquery(IUserRegister register, int period)
 		{
 			int c;
-			AutoqueryList.TryGetValue(register, out c);
-			if (c > 1)
-				AutoqueryList[register] = c - 1;
-			else
-				AutoqueryList.Remove(register);
+			lock (AutoqueryList)
+			{
+				AutoqueryList.TryGetValue(register, out c);
+				if (c > 1)
+					AutoqueryList[register] = c - 1;
+				else
+					AutoqueryList.Remove(register);
+			}
 		}
 
 		public void Autoquery(IEnumerable<IUserRegister> registers, int period)
