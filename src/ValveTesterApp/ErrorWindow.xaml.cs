@@ -8,14 +8,15 @@ namespace ValveTesterApp
     public partial class ErrorWindow : Window
     {
         /// <summary>
-        /// Read once by the binding when DataContext is set, so it must be assigned in the
-        /// initializer before the window shows.
+        /// Read once by the binding when DataContext is set, so the constructor assigns it
+        /// before that.
         /// </summary>
         public string Message { get; set; }
 
-        private ErrorWindow()
+        private ErrorWindow(string message)
         {
             InitializeComponent();
+            Message = message;
             DataContext = this;
         }
 
@@ -24,7 +25,7 @@ namespace ValveTesterApp
         /// </summary>
         public static void Show(Window owner, string message)
         {
-            var win = new ErrorWindow() { Owner = owner, Message = message };
+            var win = new ErrorWindow(message) { Owner = owner };
             win.ShowDialog();
         }
     }

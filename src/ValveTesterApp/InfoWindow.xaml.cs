@@ -10,11 +10,13 @@ public partial class InfoWindow: Window
 public String Message { get; set; }
 
 /// <summary>
-/// Binding to itself lets the XAML show Message directly.
+/// Binding to itself lets the XAML show Message directly. Message has no change notification, so
+/// it is set before the binding reads it.
 /// </summary>
-private InfoWindow ()
+private InfoWindow (String message)
 {
 InitializeComponent ();
+Message = message;
 this.DataContext = this;
 }
 
@@ -23,11 +25,8 @@ this.DataContext = this;
 /// </summary>
 public static void Show (Window owner, String message)
 {
-InfoWindow window = new InfoWindow ();
+InfoWindow window = new InfoWindow (message);
 window.Owner = owner;
-// Message is a plain property with no change notification. It is set before ShowDialog, so the
-// binding reads it when the window first renders.
-window.Message = message;
 
 window.ShowDialog ();
 }

@@ -159,6 +159,9 @@ namespace ValveTesterApp
             {
                 InitializeComponent();
             }
+            // The first session comes from the field's initializer, not the setter, so its handler
+            // is attached here.
+            _session.Injectors.CollectionChanged += SessionInjectors_CollectionChanged;
             DataContext = this;
             {
                 // A missing or unreadable options file leaves the default Options(null).
@@ -254,7 +257,8 @@ namespace ValveTesterApp
                     Lang.PropertyChanged -= Lang_PropertyChanged;
                     
                     // Options are written only when changed, and their failures are swallowed. The
-                    // session is written only when dirty.
+                    // session is written only when dirty, into a folder made if missing, and its
+                    // failures are swallowed too, so the device is still disconnected.
                     if (Options.IsDirty)
                     {
                         try
@@ -267,7 +271,14 @@ namespace ValveTesterApp
                     }
                     if (Session.IsDirty)
                     {
-                        SaveSession(SessionFilePath);
+                        try
+                        {
+                            Directory.CreateDirectory(App.LocalStorage);
+                            SaveSession(SessionFilePath);
+                        }
+                        catch
+                        {
+                        }
                     }
 
                     if (Device != null)
@@ -1088,6 +1099,10 @@ namespace ValveTesterApp
                         HIDPath = device.Path;
                         await ConnectApp(device);
                     }
+                    else
+                    {
+                        await device.Dispose(true);
+                    }
                 }
             }
             catch (GenericDevice.WrongDeviceException)
@@ -1167,12 +1182,15 @@ namespace ValveTesterApp
         {
             while (true)
             {
-                if (Device != null)
+                // Read once, so a disconnect on the UI thread between the check and the call
+                // cannot leave it null.
+                ValveTester device = Device;
+                if (device != null)
                 {
                     // Polls the start register every 250 ms while a device is connected, so Start
                     // and CanStart follow changes made on the tester itself. This runs on a pool
                     // thread and reads Device without locking.
-                    Device.StartRegister.QueryValue();
+                    device.StartRegister.QueryValue();
                 }
                 // Cancelling AutoQueryCancel in Closed makes Task.Delay throw. That exception is
                 // the only way out of this loop.

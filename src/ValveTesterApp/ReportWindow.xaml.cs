@@ -340,6 +340,7 @@ namespace ValveTesterApp
         }
         catch
         {
+          ErrorWindow.Show(this, string.Format(Lang.Words["CantReadFile"], dialog.FileName));
         }
       }
     }

@@ -35,8 +35,8 @@ InitializeComponent ();
 
 Owner = owner;
 
-this.DataContext = this;
 Message = message;
+this.DataContext = this;
 
 // The work starts only after the window has loaded, so the dialog is on screen before the routine
 // runs.

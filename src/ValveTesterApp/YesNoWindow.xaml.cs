@@ -12,9 +12,10 @@ namespace ValveTesterApp
         /// <summary>
         /// Private so callers must use Show, which sets Owner and Message together.
         /// </summary>
-        private YesNoWindow()
+        private YesNoWindow(string message)
         {
             InitializeComponent();
+            Message = message;
             DataContext = this;
         }
 
@@ -23,7 +24,7 @@ namespace ValveTesterApp
         /// </summary>
         public static bool? Show(Window owner, string message)
         {
-            var win = new YesNoWindow() { Owner = owner, Message = message };
+            var win = new YesNoWindow(message) { Owner = owner };
             return win.ShowDialog();
         }
 
