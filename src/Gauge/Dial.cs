@@ -213,6 +213,17 @@ C 1.19666,-3 2.22968,-2.29936 2.71121,-1.28592L 21.7759,-0.20026C 21.8506,-0.196
 			NeedleVisual = new DrawingVisual() { CacheMode = new BitmapCache() };
 			Visuals.Add(ScaleVisual);
 			Visuals.Add(NeedleVisual);
+			// The animation loop stops when the dial leaves the visual tree and starts again when
+			// it comes back.
+			Unloaded += (sender, e) => FilterServerCancel.Cancel();
+			Loaded += (sender, e) =>
+			{
+				if (FilterServerCancel.IsCancellationRequested)
+				{
+					FilterServerCancel = new CancellationTokenSource();
+					FilterServer(FilterServerCancel.Token);
+				}
+			};
 		}
 
 		double _minimum = 0.0;
@@ -241,7 +252,7 @@ C 1.19666,-3 2.22968,-2.29936 2.71121,-1.28592L 21.7759,-0.20026C 21.8506,-0.196
 			// extend past the element.
 			double centerX = ActualWidth / 2.0 * (1.0 + _offsetX);
 			double centerY = ActualHeight / 2.0 * (1.0 + _offsetY);
-			double maxRadius = Math.Max(ActualWidth / 2.0 * (1.0 + Math.Abs(_offsetX)), ActualHeight / 2.0 * (1.0 + Math.Abs(_offsetY)));
+			double maxRadius = Math.Min(ActualWidth / 2.0 * (1.0 + Math.Abs(_offsetX)), ActualHeight / 2.0 * (1.0 + Math.Abs(_offsetY)));
 			// The scale sits inside the housing stroke. If the element is too small for any scale,
 			// nothing is drawn and the last rendering remains.
 			double scaleRadius = (maxRadius - HousingThickness) * _scaleRadius;
@@ -389,8 +400,8 @@ C 1.19666,-3 2.22968,-2.29936 2.71121,-1.28592L 21.7759,-0.20026C 21.8506,-0.196
         }
 
         /// <summary>
-        /// Runs for the life of the element, one tick roughly every delayMs. It reads Value fresh
-        /// on every substep, so binding changes take effect within the next tick.
+        /// Runs while the element is in the visual tree, one tick roughly every delayMs. It reads
+        /// Value fresh on every substep, so binding changes take effect within the next tick.
         /// </summary>
         async void FilterServer(CancellationToken cancel)
         {
@@ -433,7 +444,14 @@ C 1.19666,-3 2.22968,-2.29936 2.71121,-1.28592L 21.7759,-0.20026C 21.8506,-0.196
                     UpdateNeedlePosition();
                     lastValue = value;
                 }
-                await Task.Delay(delayMs, cancel);
+                try
+                {
+                    await Task.Delay(delayMs, cancel);
+                }
+                catch (TaskCanceledException)
+                {
+                    return;
+                }
             }
         }
 	}
