@@ -124,6 +124,7 @@ namespace PrileVel.Devices
 		private const int TransmitterQueueSize = 100;
 		private BlockingCollection<TransmissionRecord> TransmitterQueue = new BlockingCollection<TransmissionRecord>(TransmitterQueueSize);
 		private ManualResetEventSlim TransmitterQueueEmpty = new ManualResetEventSlim(true);
+		private int TransmitterPending = 0;
 		private Task TransmitterTask;
 
 		private bool _connectionOk = false;
@@ -216,19 +217,19 @@ namespace PrileVel.Devices
 			}
 
 			// Reset before Add, so a waiter in TxQueueEmpty cannot see the event still set while a
-			// packet is already queued.
-			TransmitterQueueEmpty.Reset();
+			// packet is already queued. The packet is counted under the transmitter's lock, so the
+			// transmitter cannot set the event between the Reset and the Add.
+			lock (TransmitterQueueEmpty)
+			{
+				TransmitterPending++;
+				TransmitterQueueEmpty.Reset();
+			}
 			TransmitterQueue.Add(new TransmissionRecord()
 			{
 				Data = PacketEncoder.Encode(body).Bytes(),
 				UserData = userdata,
 				WaitForAcknowledge = acknowledge
 			});
-			// The transmitter may have seen the queue empty before the Add and set the event after
-			// the Reset; under its lock, a packet still queued resets the event again.
-			lock (TransmitterQueueEmpty)
-				if (TransmitterQueue.Count != 0)
-					TransmitterQueueEmpty.Reset();
 		}
 
 		public bool ConnectionOk
@@ -295,7 +296,7 @@ namespace PrileVel.Devices
 					// acknowledged, not just dequeued, so TxQueueEmpty waits for the device to
 					// answer.
 					lock (TransmitterQueueEmpty)
-						if (TransmitterQueue.Count == 0)
+						if (--TransmitterPending == 0)
 							TransmitterQueueEmpty.Set();
 				}
 			}
