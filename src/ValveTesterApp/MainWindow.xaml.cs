@@ -590,7 +590,11 @@ namespace ValveTesterApp
                 switch (e.Key)
                 {
                     case Key.Space:
-                        Train();
+                        // As the Train button, only when a device is connected and idle.
+                        if (CanStart)
+                        {
+                            Train();
+                        }
                         e.Handled = true;
                         break;
                         
