@@ -560,7 +560,7 @@ namespace PrileVel.Devices {
 		/// Accepts ids such as "ValveTester_v2_15" with any suffix and an optional trailing NUL;
 		/// the two digit groups become the major and minor parts of Version.
 		/// </summary>
-		static readonly Regex IdRegex = new Regex(@"^ValveTester_v(?<hiver>\d+)_(?<lover>\d+)(?:.*?)\0?$", RegexOptions.Compiled);
+		static readonly Regex IdRegex = new Regex(@"^ValveTester_v(?<major>\d+)_(?<minor>\d+)(?:.*?)\0?$", RegexOptions.Compiled);
 
 		/// <summary>
 		/// Serial settings for the COM link: 460800 baud, 8 data bits, no parity, one stop bit.
@@ -587,8 +587,8 @@ namespace PrileVel.Devices {
 			try {
 				// The minor part is divided by 1000, so "v2_15" gives 2.015 and "v2_150" gives
 				// 2.150; minor numbers of 1000 or more carry into the integer part.
-				Version = decimal.Parse(m.Groups[@"hiver"].Value, CultureInfo.InvariantCulture)
-					+ decimal.Parse(m.Groups[@"lover"].Value, CultureInfo.InvariantCulture)
+				Version = decimal.Parse(m.Groups["major"].Value, CultureInfo.InvariantCulture)
+					+ decimal.Parse(m.Groups["minor"].Value, CultureInfo.InvariantCulture)
 					/ 1000;
 			} catch {
 				throw new WrongDeviceException(Id);
