@@ -162,7 +162,7 @@ namespace PrileVel.Devices
 			ReceiverTask = Task.Run(() => ReceiverServer());
 			TransmitterTask = Task.Run(() => TransmitterServer());
 
-			HeartbeatTimer = new Timer(HeartbeatCallback, this, -1, -1);
+			HeartbeatTimer = new Timer(HeartbeatCallback, this, Timeout.Infinite, Timeout.Infinite);
 			AutoqueryTimer = new Timer(AutoqueryCallback, this, 0, 250);
 		}
 
@@ -382,9 +382,9 @@ namespace PrileVel.Devices
 
 		private void ResetHeartbeatTimer()
 		{
-			// Both the due time and the period are 1000 ms while heartbeats are enabled; -1 stops
-			// the timer.
-			HeartbeatTimer.Change(_heartbeat ? 1000 : -1, _heartbeat ? 1000 : -1);
+			// Both the due time and the period are 1000 ms while heartbeats are enabled; Infinite
+			// stops the timer.
+			HeartbeatTimer.Change(_heartbeat ? 1000 : Timeout.Infinite, _heartbeat ? 1000 : Timeout.Infinite);
 		}
 
 		protected virtual void SendHeartbeat()
