@@ -51,7 +51,7 @@ namespace Gauge
 		/// Coloured bands drawn under the ticks, in list order, so later bands paint over earlier
 		/// ones.
 		/// </summary>
-		List<Range> Ranges_ = new List<Range>();
+		List<Range> _ranges = new List<Range>();
 
 		[Category("Brush")]
 		[DefaultValue(typeof(SolidColorBrush), "#FF000000")]
@@ -147,7 +147,7 @@ namespace Gauge
 		[DefaultValue(0.18)]
 		public double UnitFontSize { get { return _unitFontSize; } set { _unitFontSize = value; RenderVisuals(); } }
 		[Category("Ranges")]
-		public List<Range> Ranges { get { return Ranges_; } set { Ranges_ = value; RenderVisuals(); } }
+		public List<Range> Ranges { get { return _ranges; } set { _ranges = value; RenderVisuals(); } }
 		double _offsetX = 0.0;
 		[Category("Appearance")]
 		[DefaultValue(0.0)]
@@ -326,10 +326,10 @@ C 1.19666,-3 2.22968,-2.29936 2.71121,-1.28592L 21.7759,-0.20026C 21.8506,-0.196
 					// Labels show the value divided by Multiplier, formatted invariantly. With
 					// Multiplier 10, the tick at 250 reads "25" and "x10" is printed under the
 					// unit.
-					var formattedText = new FormattedText((dotValue / _multiplier).ToString(), System.Globalization.CultureInfo.InvariantCulture, FlowDirection.LeftToRight, typeface, scaleRadius * _numbersFontSize, _numbersBrush, 1.0);
+					var formattedText = new FormattedText((dotValue / _multiplier).ToString(), CultureInfo.InvariantCulture, FlowDirection.LeftToRight, typeface, scaleRadius * _numbersFontSize, _numbersBrush, 1.0);
 					dc.DrawText(formattedText, new Point(centerX + _numbersRadius * scaleRadius * Math.Cos(dotAngle) - formattedText.Width / 2.0, centerY + _numbersRadius * scaleRadius * Math.Sin(dotAngle) - formattedText.Height / 2.0));
 				}
-				var unitText = new FormattedText(Unit, System.Globalization.CultureInfo.InvariantCulture, FlowDirection.LeftToRight, unitTypeface, scaleRadius * _unitFontSize, UnitBrush, 1.0);
+				var unitText = new FormattedText(Unit, CultureInfo.InvariantCulture, FlowDirection.LeftToRight, unitTypeface, scaleRadius * _unitFontSize, UnitBrush, 1.0);
 				// The unit sits in the middle of the gap left by the scale. 135 + 270 + 45 = 450
 				// degrees, which is straight down from the centre.
 				double unitAngle = (StartAngle + ScaleAngle + (360.0 - ScaleAngle) / 2.0) / 180.0 * Math.PI;
@@ -338,7 +338,7 @@ C 1.19666,-3 2.22968,-2.29936 2.71121,-1.28592L 21.7759,-0.20026C 21.8506,-0.196
 				dc.DrawText(unitText, new Point(unitCenterX - unitText.Width / 2.0, unitCenterY - unitText.Height / 2.0));
 				if (_multiplier != 1.0)
 				{
-					unitText = new FormattedText(string.Format("x{0}", _multiplier), System.Globalization.CultureInfo.InvariantCulture, FlowDirection.LeftToRight, unitTypeface, scaleRadius * _unitFontSize, _unitBrush, 1.0);
+					unitText = new FormattedText(string.Format("x{0}", _multiplier), CultureInfo.InvariantCulture, FlowDirection.LeftToRight, unitTypeface, scaleRadius * _unitFontSize, _unitBrush, 1.0);
 					dc.DrawText(unitText, new Point(unitCenterX - unitText.Width / 2.0, unitCenterY + scaleRadius * _unitFontSize - unitText.Height / 2.0));
 				}
 			}
