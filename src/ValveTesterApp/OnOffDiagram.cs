@@ -149,7 +149,7 @@ namespace ValveTesterApp
                     if(step % 5 == 0 && point != xAxis.RefPoint)
                     {
                         dc.DrawLine(blackpen, new Point(Math.Round(point), plotHeight - yAxis.RefPoint - 3), new Point(Math.Round(point), plotHeight - yAxis.RefPoint + 3));
-                        var ft = new FormattedText(string.Format("{0:f1}", value), System.Globalization.CultureInfo.InvariantCulture,
+                        var ft = new FormattedText(string.Format("{0:f1}", value), CultureInfo.InvariantCulture,
                             FlowDirection.LeftToRight, face, 12, blackpen.Brush, 1.0);
                         dc.DrawText(ft, new Point(point - ft.Width / 2, plotHeight - yAxis.RefPoint + 4));
                     }
@@ -157,7 +157,7 @@ namespace ValveTesterApp
 
                 // A-axis designation
                 {
-                    var ft = new FormattedText("A", System.Globalization.CultureInfo.InvariantCulture,
+                    var ft = new FormattedText("A", CultureInfo.InvariantCulture,
                         FlowDirection.LeftToRight, face, 12, blackpen.Brush, 1.0);
                     dc.DrawText(ft, new Point(plotWidth + 4, plotHeight - yAxis.RefPoint - 8));
                 }
@@ -170,7 +170,7 @@ namespace ValveTesterApp
                         dc.DrawLine(blackpen, new Point(xAxis.RefPoint - 3, plotHeight - Math.Round(point)), new Point(xAxis.RefPoint + 3, plotHeight - Math.Round(point)));
                         // The absolute value is shown so the lower half, for switching off, reads
                         // as positive percentages.
-                        var ft = new FormattedText(string.Format("{0:f0}", Math.Abs(value)), System.Globalization.CultureInfo.InvariantCulture,
+                        var ft = new FormattedText(string.Format("{0:f0}", Math.Abs(value)), CultureInfo.InvariantCulture,
                             FlowDirection.LeftToRight, face, 12, blackpen.Brush, 1.0);
                         dc.DrawText(ft, new Point(xAxis.RefPoint - ft.Width - 4, plotHeight - point - 6));
                     }
@@ -178,7 +178,7 @@ namespace ValveTesterApp
 
                 // %-axis designation
                 {
-                    var ft = new FormattedText("%", System.Globalization.CultureInfo.InvariantCulture,
+                    var ft = new FormattedText("%", CultureInfo.InvariantCulture,
                         FlowDirection.LeftToRight, face, 12, blackpen.Brush, 1.0);
                     dc.DrawText(ft, new Point(xAxis.RefPoint - ft.Width / 2, -16));
                 }

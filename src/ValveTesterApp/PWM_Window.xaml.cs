@@ -70,7 +70,7 @@ namespace ValveTesterApp
 			Device.Start = false;
 		}
 
-		private void Window_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+		private void Window_KeyDown(object sender, KeyEventArgs e)
 		{
 			if (e.KeyboardDevice.Modifiers == ModifierKeys.None)
 			switch (e.Key)
@@ -87,17 +87,17 @@ namespace ValveTesterApp
 
 			try
 			{
-				double t;
-				     if      (Keyboard.Modifiers == ModifierKeys.None ) t = +100;
-				else if (Keyboard.Modifiers == ModifierKeys.Shift) t = + 10;
+				double step;
+				     if      (Keyboard.Modifiers == ModifierKeys.None ) step = +100;
+				else if (Keyboard.Modifiers == ModifierKeys.Shift) step = + 10;
 				else return;
 
 				var tb = (System.Windows.Controls.TextBox)sender;
 				// Unparsable or empty text throws and is swallowed, leaving the value unchanged.
-				double nb = float.Parse(tb.Text);
-				// Snaps to the next multiple of t. With t=100: 1234 goes up to 1300 and down to
-				// 1200, while 1200 goes to 1300 or 1100.
-				tb.Text = e.Delta > 0 ? ( Math.Floor(nb/t+1.01)*t ).ToString() : ( Math.Ceiling(nb/t-1.01)*t ).ToString();
+				double value = float.Parse(tb.Text);
+				// Snaps to the next multiple of step. With step 100: 1234 goes up to 1300 and down
+				// to 1200, while 1200 goes to 1300 or 1100.
+				tb.Text = e.Delta > 0 ? ( Math.Floor(value/step+1.01)*step ).ToString() : ( Math.Ceiling(value/step-1.01)*step ).ToString();
 				// The binding is Explicit, so typed text reaches the device only here.
 				tb.GetBindingExpression(System.Windows.Controls.TextBox.TextProperty).UpdateSource();
 			}
@@ -112,13 +112,13 @@ namespace ValveTesterApp
 
 			try
 			{
-				double t;
-				     if      (Keyboard.Modifiers == ModifierKeys.None ) t = +1;
-				else if (Keyboard.Modifiers == ModifierKeys.Shift) t = +0.1;
+				double step;
+				     if      (Keyboard.Modifiers == ModifierKeys.None ) step = +1;
+				else if (Keyboard.Modifiers == ModifierKeys.Shift) step = +0.1;
 				else return;
-				// An unknown duty counts as 0, so the first wheel step up from it gives t.
-				double nb = Device.GeneratorPWMDuty ?? 0;
-				Device.GeneratorPWMDuty = e.Delta > 0 ? (float) ( Math.Floor(nb/t+1.01)*t ) : (float) ( Math.Ceiling(nb/t-1.01)*t );
+				// An unknown duty counts as 0, so the first wheel step up from it gives one step.
+				double value = Device.GeneratorPWMDuty ?? 0;
+				Device.GeneratorPWMDuty = e.Delta > 0 ? (float) ( Math.Floor(value/step+1.01)*step ) : (float) ( Math.Ceiling(value/step-1.01)*step );
 			}
 			catch
 			{
