@@ -39,8 +39,7 @@ namespace ValveTesterApp
             // Rounds to whole microhenries; up to three digits means below about 999.5 µH, e.g.
             // 0.000472 H gives "472" µH.
             Value = String.Format("{0:##0}", L * 1000000.0);
-            int length = Value.Length;
-            if (length <= 3)
+            if (Value.Length <= 3)
             {
                 Unit = Lang.Words["uH"];
                 return;
@@ -87,8 +86,7 @@ namespace ValveTesterApp
             // Same scheme in milli-ohms: 0.25 Ohm gives "250" mOhms, 3.4 Ohms goes on to "3.40"
             // Ohms.
             Value = String.Format("{0:##0}", R * 1000.0);
-            int length = Value.Length;
-            if (length <= 3)
+            if (Value.Length <= 3)
             {
                 Unit = Lang.Words["mOhms"];
                 return;

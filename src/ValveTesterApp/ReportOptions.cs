@@ -6,7 +6,6 @@ namespace ValveTesterApp
 {
     public class ReportOptions : INotifyPropertyChanged
     {
-        #region Review Properties
         private bool _isDirty;
         public bool IsDirty
         {
@@ -36,8 +35,6 @@ namespace ValveTesterApp
             }
         }
 
-        #endregion
-
         public ReportOptions(ReportOptions data = null)
         {
             if (data != null)
@@ -51,7 +48,7 @@ namespace ValveTesterApp
 
         public ReportOptions(Node node)
         {
-            node.TryGetAttribute("ServiceLogoPath", new Node.TryGetStringAttributeHandler(x => ServiceLogoPath = x));
+            node.TryGetAttribute("ServiceLogoPath", (string x) => ServiceLogoPath = x);
             // Loading goes through the ServiceLogoPath setter, which marks the object dirty;
             // clearing the field afterwards leaves a freshly loaded object clean.
             _isDirty = false;

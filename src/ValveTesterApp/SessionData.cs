@@ -5,7 +5,6 @@ using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Linq;
-using System.Security.Cryptography.X509Certificates;
 
 namespace ValveTesterApp
 {
@@ -80,8 +79,7 @@ namespace ValveTesterApp
 		public void ToStore(Node node)
         {
 			node.TrySetAttribute("InjectorNumber", InjectorNumber);
-			// Stored as an Enum to match the typed read in the Node constructor.
-			node.TrySetAttribute("InjectorType",   (Enum)InjectorType);
+			node.TrySetAttribute("InjectorType",   InjectorType);
 			node.TrySetAttribute("CustomerInfo" ,  CustomerInfo);
 			var injectorsNode = node.MakeNode("Injectors");
 			foreach (var injector in Injectors)

@@ -80,7 +80,7 @@ namespace ValveTesterApp
 
         public void ToStore(Node node)
         {
-            node.TrySetAttribute(nameof(Period), (Enum)Period);
+            node.TrySetAttribute(nameof(Period), Period);
             node.TrySetAttribute(nameof(LastCheck), LastCheck);
         }
 
