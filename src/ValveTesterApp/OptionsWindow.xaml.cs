@@ -62,7 +62,7 @@ namespace ValveTesterApp {
             // Extract the language identifier from the tag
             string id = (string)((Control)sender).Tag;
             // Update language
-            ((App)Application.Current).Lang.Current = id;
+            Lang.Current = id;
             // Update the language option
             Options.Language = id;
         }
@@ -73,8 +73,7 @@ namespace ValveTesterApp {
         private async void UpdateButton_Click(object sender, RoutedEventArgs e) {
             // Checking for updates uses the update settings held in Options. The device is passed
             // along even when DeviceOk is false.
-            var su = new SoftwareUpdate(Options.Update);
-            await su.CheckNow(this, Device, false);
+            await new SoftwareUpdate(Options.Update).CheckNow(this, Device, false);
         }
 
         /// <summary>
@@ -143,9 +142,9 @@ namespace ValveTesterApp {
             if (res == true) {
                 try {
                     // Read file contents
-                    var sr = File.ReadAllText(dlg.FileName);
+                    var text = File.ReadAllText(dlg.FileName);
                     // Parse items
-                    var items = sr.Split(new[] { '-' });
+                    var items = text.Split(new[] { '-' });
                     // Convert them to bytes
                     byte[] data = new byte[items.Length];
                     for (int i = 0; i < items.Length; i++) {
