@@ -451,7 +451,7 @@ namespace ValveTesterApp
             };
             // Highlights the row cell while its modal dialog is open. The highlight is cleared
             // whatever the outcome.
-            panel.Background = new SolidColorBrush(Color.FromRgb(0xf0, 0xf8, 0xff));
+            panel.Background = new SolidColorBrush(Colors.AliceBlue);
             if (window.ShowDialog() == true)
             {
                 // The stored result changes only when the dialog returns true. A null Result
@@ -491,7 +491,7 @@ namespace ValveTesterApp
                 InjectorType = Session.InjectorType,
                 DBInjector = DBInjector,
             };
-            panel.Background = new SolidColorBrush(Color.FromRgb(0xf0, 0xf8, 0xff));
+            panel.Background = new SolidColorBrush(Colors.AliceBlue);
             if (window.ShowDialog() == true)
             {
                 // The stored result changes only when the dialog returns true. A null Result
@@ -692,7 +692,7 @@ namespace ValveTesterApp
                     UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged
                 }
             );
-            PopupSender.Background = new SolidColorBrush(Color.FromRgb(0xf0, 0xf8, 0xff));
+            PopupSender.Background = new SolidColorBrush(Colors.AliceBlue);
             InjectorPopup.IsOpen = true;
             Keyboard.Focus(InfoEditBox);
         }
@@ -807,7 +807,7 @@ namespace ValveTesterApp
         private void ConnectionStatus_MouseUp(object sender, MouseButtonEventArgs e)
         {
             Panel panel = (Panel)sender;
-            panel.Background = new SolidColorBrush(Color.FromRgb(0xf0, 0xf8, 0xff));
+            panel.Background = new SolidColorBrush(Colors.AliceBlue);
             PopupSender = panel;
 
             ConnectPopup.Placement = PlacementMode.MousePoint;
