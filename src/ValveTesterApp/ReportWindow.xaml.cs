@@ -63,13 +63,13 @@ namespace ValveTesterApp
       // logo instead of failing to open.
       try { ServiceLogo = new BitmapImage(new Uri(Options.ServiceLogoPath, UriKind.Absolute)); } catch { }
       Section section = null;
-      for (int a = 0; a < data.Injectors.Count; a++)
+      for (int i = 0; i < data.Injectors.Count; i++)
       {
         // Every fourth injector starts a new section with its own header, so at most four
-        // injectors share a page. For example, a = 0 gives page 1 and a = 4 gives page 2. The
-        // section is always set at a = 0 before the first AddInjector call.
-        if ((a % 4) == 0) { section = AddHeader(Document, data, 1 + (a / 4)); }
-        AddInjector(section, data, a);
+        // injectors share a page. For example, i = 0 gives page 1 and i = 4 gives page 2. The
+        // section is always set at i = 0 before the first AddInjector call.
+        if ((i % 4) == 0) { section = AddHeader(Document, data, 1 + (i / 4)); }
+        AddInjector(section, data, i);
       }
     }
 
@@ -172,9 +172,9 @@ namespace ValveTesterApp
     /// Adds one injector's title and five result rows: L and R take their pass mark from the LR
     /// test, and the on current, off current and gap rows take theirs from the on/off test.
     /// </summary>
-    private void AddInjector(Section section, SessionData data, int injectornumber)
+    private void AddInjector(Section section, SessionData data, int index)
     {
-      section.Blocks.Add(new Paragraph(new Run($"{Lang.Words["Injector"]} {data.Injectors[injectornumber].Position}: {data.Injectors[injectornumber].Info}"))
+      section.Blocks.Add(new Paragraph(new Run($"{Lang.Words["Injector"]} {data.Injectors[index].Position}: {data.Injectors[index].Info}"))
       {
         FontSize = 14,
         FontWeight = FontWeights.Bold,
@@ -205,12 +205,12 @@ namespace ValveTesterApp
         var p = new Paragraph();
         // Success is tri-state. True draws the success mark, false the failure mark, and no result
         // leaves the cell empty.
-        if (data.Injectors[injectornumber].LRTestResult.Success == true) { p.Inlines.Add(new Path() { Data = App.Resources["Success"] as Geometry, Stretch = Stretch.Uniform, Fill = Brushes.Black, Stroke = Brushes.Black, StrokeThickness = 1.5, Height = 10 }); }
-        if (data.Injectors[injectornumber].LRTestResult.Success == false) { p.Inlines.Add(new Path() { Data = App.Resources["Failure"] as Geometry, Stretch = Stretch.Uniform, Fill = Brushes.Black, Stroke = Brushes.Black, StrokeThickness = 1.5, Height = 10 }); }
+        if (data.Injectors[index].LRTestResult.Success == true) { p.Inlines.Add(new Path() { Data = App.Resources["Success"] as Geometry, Stretch = Stretch.Uniform, Fill = Brushes.Black, Stroke = Brushes.Black, StrokeThickness = 1.5, Height = 10 }); }
+        if (data.Injectors[index].LRTestResult.Success == false) { p.Inlines.Add(new Path() { Data = App.Resources["Failure"] as Geometry, Stretch = Stretch.Uniform, Fill = Brushes.Black, Stroke = Brushes.Black, StrokeThickness = 1.5, Height = 10 }); }
         row.Cells.Add(new TableCell(p) { Padding = new Thickness(2, 0, 2, 0) });
         row.Cells.Add(new TableCell(new Paragraph(new Run("L") { FontWeight = FontWeights.Bold }) { TextAlignment = TextAlignment.Center }) { Padding = new Thickness(4, 0, 4, 0), BorderBrush = Brushes.Black, BorderThickness = new Thickness(0.5, 0, 0.5, 0) });
         row.Cells.Add(new TableCell(new Paragraph(new Run(Lang.Words["Actuator inductance"] + ":")) { TextAlignment = TextAlignment.Right }) { Padding = new Thickness(2, 0, 2, 0) });
-        var L = new LFormatted(data.Injectors[injectornumber].LRTestResult.L);
+        var L = new LFormatted(data.Injectors[index].LRTestResult.L);
         row.Cells.Add(new TableCell(new Paragraph(new Run(L.Value)) { TextAlignment = TextAlignment.Right }) { Padding = new Thickness(2, 0, 2, 0) });
         row.Cells.Add(new TableCell(new Paragraph(new Run(L.Unit))) { Padding = new Thickness(2, 0, 2, 0) });
       }
@@ -219,12 +219,12 @@ namespace ValveTesterApp
         var row = new TableRow();
         rowg.Rows.Add(row);
         var p = new Paragraph();
-        if (data.Injectors[injectornumber].LRTestResult.Success == true) { p.Inlines.Add(new Path() { Data = App.Resources["Success"] as Geometry, Stretch = Stretch.Uniform, Fill = Brushes.Black, Stroke = Brushes.Black, StrokeThickness = 1.5, Height = 10 }); }
-        if (data.Injectors[injectornumber].LRTestResult.Success == false) { p.Inlines.Add(new Path() { Data = App.Resources["Failure"] as Geometry, Stretch = Stretch.Uniform, Fill = Brushes.Black, Stroke = Brushes.Black, StrokeThickness = 1.5, Height = 10 }); }
+        if (data.Injectors[index].LRTestResult.Success == true) { p.Inlines.Add(new Path() { Data = App.Resources["Success"] as Geometry, Stretch = Stretch.Uniform, Fill = Brushes.Black, Stroke = Brushes.Black, StrokeThickness = 1.5, Height = 10 }); }
+        if (data.Injectors[index].LRTestResult.Success == false) { p.Inlines.Add(new Path() { Data = App.Resources["Failure"] as Geometry, Stretch = Stretch.Uniform, Fill = Brushes.Black, Stroke = Brushes.Black, StrokeThickness = 1.5, Height = 10 }); }
         row.Cells.Add(new TableCell(p) { Padding = new Thickness(2, 0, 2, 0) });
         row.Cells.Add(new TableCell(new Paragraph(new Run("R") { FontWeight = FontWeights.Bold }) { TextAlignment = TextAlignment.Center }) { Padding = new Thickness(4, 0, 4, 0), BorderBrush = Brushes.Black, BorderThickness = new Thickness(0.5, 0, 0.5, 0) });
         row.Cells.Add(new TableCell(new Paragraph(new Run(Lang.Words["Actuator resistance"] + ":")) { TextAlignment = TextAlignment.Right }) { Padding = new Thickness(2, 0, 2, 0) });
-        var R = new RFormatted(data.Injectors[injectornumber].LRTestResult.R);
+        var R = new RFormatted(data.Injectors[index].LRTestResult.R);
         row.Cells.Add(new TableCell(new Paragraph(new Run(R.Value)) { TextAlignment = TextAlignment.Right }) { Padding = new Thickness(2, 0, 2, 0) });
         row.Cells.Add(new TableCell(new Paragraph(new Run(R.Unit))) { Padding = new Thickness(2, 0, 2, 0) });
       }
@@ -233,14 +233,14 @@ namespace ValveTesterApp
         var row = new TableRow();
         rowg.Rows.Add(row);
         var p = new Paragraph();
-        if (data.Injectors[injectornumber].OnOffTestResult.Success == true) { p.Inlines.Add(new Path() { Data = App.Resources["Success"] as Geometry, Stretch = Stretch.Uniform, Fill = Brushes.Black, Stroke = Brushes.Black, StrokeThickness = 1.5, Height = 10 }); }
-        if (data.Injectors[injectornumber].OnOffTestResult.Success == false) { p.Inlines.Add(new Path() { Data = App.Resources["Failure"] as Geometry, Stretch = Stretch.Uniform, Fill = Brushes.Black, Stroke = Brushes.Black, StrokeThickness = 1.5, Height = 10 }); }
+        if (data.Injectors[index].OnOffTestResult.Success == true) { p.Inlines.Add(new Path() { Data = App.Resources["Success"] as Geometry, Stretch = Stretch.Uniform, Fill = Brushes.Black, Stroke = Brushes.Black, StrokeThickness = 1.5, Height = 10 }); }
+        if (data.Injectors[index].OnOffTestResult.Success == false) { p.Inlines.Add(new Path() { Data = App.Resources["Failure"] as Geometry, Stretch = Stretch.Uniform, Fill = Brushes.Black, Stroke = Brushes.Black, StrokeThickness = 1.5, Height = 10 }); }
         row.Cells.Add(new TableCell(p) { Padding = new Thickness(2, 0, 2, 0) });
         p = new Paragraph() { TextAlignment = TextAlignment.Center };
         p.Inlines.Add(new Path() { Data = App.Resources["ON"] as Geometry, Stretch = Stretch.Uniform, Stroke = Brushes.Black, StrokeThickness = 1.5, Height = 10 });
         row.Cells.Add(new TableCell(p) { Padding = new Thickness(4, 2, 4, 0), BorderBrush = Brushes.Black, BorderThickness = new Thickness(0.5, 0, 0.5, 0) });
         row.Cells.Add(new TableCell(new Paragraph(new Run(Lang.Words["ON current"] + ":")) { TextAlignment = TextAlignment.Right }) { Padding = new Thickness(2, 0, 2, 0) });
-        var I = new CurrentFormatted(data.Injectors[injectornumber].OnOffTestResult.OnCurrent);
+        var I = new CurrentFormatted(data.Injectors[index].OnOffTestResult.OnCurrent);
         row.Cells.Add(new TableCell(new Paragraph(new Run(I.Value)) { TextAlignment = TextAlignment.Right }) { Padding = new Thickness(2, 0, 2, 0) });
         row.Cells.Add(new TableCell(new Paragraph(new Run(I.Unit))) { Padding = new Thickness(2, 0, 2, 0) });
       }
@@ -249,14 +249,14 @@ namespace ValveTesterApp
         var row = new TableRow();
         rowg.Rows.Add(row);
         var p = new Paragraph();
-        if (data.Injectors[injectornumber].OnOffTestResult.Success == true) { p.Inlines.Add(new Path() { Data = App.Resources["Success"] as Geometry, Stretch = Stretch.Uniform, Fill = Brushes.Black, Stroke = Brushes.Black, StrokeThickness = 1.5, Height = 10 }); }
-        if (data.Injectors[injectornumber].OnOffTestResult.Success == false) { p.Inlines.Add(new Path() { Data = App.Resources["Failure"] as Geometry, Stretch = Stretch.Uniform, Fill = Brushes.Black, Stroke = Brushes.Black, StrokeThickness = 1.5, Height = 10 }); }
+        if (data.Injectors[index].OnOffTestResult.Success == true) { p.Inlines.Add(new Path() { Data = App.Resources["Success"] as Geometry, Stretch = Stretch.Uniform, Fill = Brushes.Black, Stroke = Brushes.Black, StrokeThickness = 1.5, Height = 10 }); }
+        if (data.Injectors[index].OnOffTestResult.Success == false) { p.Inlines.Add(new Path() { Data = App.Resources["Failure"] as Geometry, Stretch = Stretch.Uniform, Fill = Brushes.Black, Stroke = Brushes.Black, StrokeThickness = 1.5, Height = 10 }); }
         row.Cells.Add(new TableCell(p) { Padding = new Thickness(2, 0, 2, 0) });
         p = new Paragraph() { TextAlignment = TextAlignment.Center };
         p.Inlines.Add(new Path() { Data = App.Resources["OFF"] as Geometry, Stretch = Stretch.Uniform, Stroke = Brushes.Black, StrokeThickness = 1.5, Height = 10 });
         row.Cells.Add(new TableCell(p) { Padding = new Thickness(4, 2, 4, 0), BorderBrush = Brushes.Black, BorderThickness = new Thickness(0.5, 0, 0.5, 0) });
         row.Cells.Add(new TableCell(new Paragraph(new Run(Lang.Words["OFF current"] + ":")) { TextAlignment = TextAlignment.Right }) { Padding = new Thickness(2, 0, 2, 0) });
-        var I = new CurrentFormatted(data.Injectors[injectornumber].OnOffTestResult.OffCurrent);
+        var I = new CurrentFormatted(data.Injectors[index].OnOffTestResult.OffCurrent);
         row.Cells.Add(new TableCell(new Paragraph(new Run(I.Value)) { TextAlignment = TextAlignment.Right }) { Padding = new Thickness(2, 0, 2, 0) });
         row.Cells.Add(new TableCell(new Paragraph(new Run(I.Unit))) { Padding = new Thickness(2, 0, 2, 0) });
       }
@@ -265,14 +265,14 @@ namespace ValveTesterApp
         var row = new TableRow();
         rowg.Rows.Add(row);
         var p = new Paragraph();
-        if (data.Injectors[injectornumber].OnOffTestResult.Success == true) { p.Inlines.Add(new Path() { Data = App.Resources["Success"] as Geometry, Stretch = Stretch.Uniform, Fill = Brushes.Black, Stroke = Brushes.Black, StrokeThickness = 1.5, Height = 10 }); }
-        if (data.Injectors[injectornumber].OnOffTestResult.Success == false) { p.Inlines.Add(new Path() { Data = App.Resources["Failure"] as Geometry, Stretch = Stretch.Uniform, Fill = Brushes.Black, Stroke = Brushes.Black, StrokeThickness = 1.5, Height = 10 }); }
+        if (data.Injectors[index].OnOffTestResult.Success == true) { p.Inlines.Add(new Path() { Data = App.Resources["Success"] as Geometry, Stretch = Stretch.Uniform, Fill = Brushes.Black, Stroke = Brushes.Black, StrokeThickness = 1.5, Height = 10 }); }
+        if (data.Injectors[index].OnOffTestResult.Success == false) { p.Inlines.Add(new Path() { Data = App.Resources["Failure"] as Geometry, Stretch = Stretch.Uniform, Fill = Brushes.Black, Stroke = Brushes.Black, StrokeThickness = 1.5, Height = 10 }); }
         row.Cells.Add(new TableCell(p) { Padding = new Thickness(2, 0, 2, 0) });
         p = new Paragraph() { TextAlignment = TextAlignment.Center };
         p.Inlines.Add(new Path() { Data = App.Resources["Gap"] as Geometry, Stretch = Stretch.Uniform, Stroke = Brushes.Black, StrokeThickness = 1.5, Fill = Brushes.Black, Height = 12 });
         row.Cells.Add(new TableCell(p) { Padding = new Thickness(4, 2, 4, 0), BorderBrush = Brushes.Black, BorderThickness = new Thickness(0.5, 0, 0.5, 0) });
         row.Cells.Add(new TableCell(new Paragraph(new Run(Lang.Words["Gap"] + ":")) { TextAlignment = TextAlignment.Right }) { Padding = new Thickness(2, 0, 2, 0) });
-        var G = new GapFormatted(data.Injectors[injectornumber].OnOffTestResult.Gap);
+        var G = new GapFormatted(data.Injectors[index].OnOffTestResult.Gap);
         row.Cells.Add(new TableCell(new Paragraph(new Run(G.Value)) { TextAlignment = TextAlignment.Right }) { Padding = new Thickness(2, 0, 2, 0) });
         row.Cells.Add(new TableCell(new Paragraph(new Run(G.Unit))) { Padding = new Thickness(2, 0, 2, 0) });
       }
