@@ -3,7 +3,7 @@ using System.Windows;
 namespace ValveTesterApp
 {
     /// <summary>
-    /// ErrorWindow.xaml 的交互逻辑
+    /// Interaction logic for ErrorWindow.xaml
     /// </summary>
     public partial class ErrorWindow : Window
     {

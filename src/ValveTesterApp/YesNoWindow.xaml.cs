@@ -3,7 +3,7 @@ using System.Windows;
 namespace ValveTesterApp
 {
     /// <summary>
-    /// YesNoWindow.xaml 的交互逻辑
+    /// Interaction logic for YesNoWindow.xaml
     /// </summary>
     public partial class YesNoWindow : Window
     {
