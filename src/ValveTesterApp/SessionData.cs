@@ -1,6 +1,5 @@
 using PrileVel.Devices;
 using static PrileVel.Store;
-using System;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.ComponentModel;
